@@ -489,7 +489,7 @@ namespace VALREREL.NORTETIX
 		private string makeFileData(Request request, MemoryStream ms)
 		{
 			string cmdString = "SELECT Htmls.length, Htmls.contents "
-				+ "FROM ccrdb!htmls WHERE Htmls.filename == \"" 
+				+ "FROM ccrdb!htmls WHERE ALLTRIM(Htmls.filename) == \"" 
 				+ sqlText(request.FileName) + "\"";
 			OleDbDataReader oleReader = null;	// 用于获得文件数据
 			try 

@@ -45,6 +45,10 @@ namespace VALREREL.NORTETIX.Tests
 				string header = Server.Chs.GetString(gif);
 				Assert.Contains("Content-Type: image/gif\r\nContent-Length: 43\r\n\r\nGIF89a", header);
 				Assert.Equal(43, gif.Length - header.IndexOf("GIF89a"));
+				// A Visual FoxPro character field pads the stored name with spaces.
+				Server.Execute("DBF/CCRDB.DBC", "INSERT INTO htmls VALUES (@a, 6, @b)", "STYLE.CSS".PadRight(20),
+					Server.Chs.GetBytes("a{b:c}"));
+				Assert.EndsWith("Content-Type: text/css\r\nContent-Length: 6\r\n\r\na{b:c}", server.Get("/style.css"));
 				// An unknown name closes the connection; the program goes on.
 				Assert.Equal(string.Empty, server.Get("/nothing.htm"));
 				Assert.Contains("action=\"titlelist.htm\"", server.Get("/"));
