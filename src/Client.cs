@@ -162,8 +162,9 @@ namespace VALREREL.NORTETIX
                     }
                     else
                     {
-                        // Directories are dropped: "/docs/a.gif?x=1" becomes "a.gif?x=1".
-                        filename = filename.Substring(filename.LastIndexOf('/') + 1);
+                        // Directories before the query are dropped: "/docs/a.gif?x=1/2" becomes "a.gif?x=1/2".
+                        int query = filename.IndexOf('?');
+                        filename = filename.Substring(filename.LastIndexOf('/', query < 0 ? filename.Length - 1 : query) + 1);
                         parameters = filename.Split('?');
                         req.FileName = parameters[0];
                         if (parameters.Length > 1)
@@ -190,7 +191,7 @@ namespace VALREREL.NORTETIX
                     while ((filename = reader.ReadLine()) != null)
                     {
                         if (filename.Trim() != string.Empty && filename.IndexOf("Keep-Alive") > -1)
-                            req.KeepAlive = false;
+                            req.KeepAlive = true;
                     }
                 }
             }

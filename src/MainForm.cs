@@ -226,7 +226,7 @@ namespace VALREREL.NORTETIX
 		public bool Response(Request request, Socket handler)
 		{
 			DataAccess data = dataAccess;
-			if ((object)request == null || data == null)
+			if (request == null || data == null)
 				return false;
 			try
 			{

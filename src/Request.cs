@@ -133,10 +133,12 @@ namespace VALREREL.NORTETIX
         /// <summary>
         /// Only the parameters take part: two requests match when they have the same number of
         /// parameters and every one but "page" has the same value, so pages of one paged document
-        /// compare equal.
+        /// compare equal. A null request equals only null.
         /// </summary>
         public static bool operator ==(Request req1, Request req2)
         {
+            if ((object)req1 == null || (object)req2 == null)
+                return (object)req1 == (object)req2;
             bool equal = true;
             if (req1.param.Count == req2.param.Count)
             {

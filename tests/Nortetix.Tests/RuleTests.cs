@@ -78,6 +78,9 @@ namespace VALREREL.NORTETIX.Tests
 			{
 				Assert.Contains("<title>NORTETIX</title>", server.Get("/any/folder/Cover.Htm"));
 				Assert.Contains("经济改革决定", server.Get("/docs/CONTENTS.HTM?x&id=101"));
+				Assert.Contains("经济改革决定", server.Get("/contents.htm?id=101&x=a/b"));
+				Assert.True((Request)null == null);
+				Assert.True(new Request() != null);
 				Assert.Empty(server.Send("GET\r\n\r\n"));
 				Assert.Contains("<title>NORTETIX</title>", server.Get("/"));
 			}
