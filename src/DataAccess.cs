@@ -425,7 +425,7 @@ namespace VALREREL.NORTETIX
 			OleDbDataReader oleReader = null;
 			try 
 			{
-				string treeString = string.Empty;
+				string id = string.Empty;
 				OleDbCommand command = new OleDbCommand(cmdString, connection);
 				oleReader = command.ExecuteReader();
 
@@ -433,7 +433,7 @@ namespace VALREREL.NORTETIX
 				writer.WriteStartElement("TREENODES");
 				while (oleReader.Read()) 
 				{
-					treeString = oleReader.GetValue(0).ToString();
+					id = oleReader.GetValue(0).ToString();
 					// 建立新的输入项
 					writer.WriteStartElement("TREENODE");
 					writer.WriteAttributeString("TEXT", chs.GetString(
@@ -446,17 +446,17 @@ namespace VALREREL.NORTETIX
 						writer.WriteAttributeString("TYPE", "Folder");
 						if (treenode_url != string.Empty)
 							writer.WriteAttributeString("NAVIGATEURL", 
-								treenode_url + treeString);
+								treenode_url + id);
 						writer.WriteStartElement("TREENODE");
 						writer.WriteAttributeString("TEXT", string.Format(
-							node_blank_level, treeString, level));
+							node_blank_level, id, level));
 						writer.WriteEndElement();
 					}
 					else 
 					{
 						writer.WriteAttributeString("TYPE", "File");
 						writer.WriteAttributeString("NAVIGATEURL", 
-							url + treeString);
+							url + id);
 					}
 					writer.WriteEndElement();
 				}
@@ -1215,7 +1215,7 @@ namespace VALREREL.NORTETIX
 			}
 		}
 
-		private string makeHeader(string miniType, long contentLength, bool keepAlive)
+		private string makeHeader(string mimeType, long contentLength, bool keepAlive)
 		{
 			// The optional Connection line is spliced in through {0} right after the Date value. A
 			// closing response therefore ends its Date line with "\r\nConnection: close". The
@@ -1224,7 +1224,7 @@ namespace VALREREL.NORTETIX
 				+ DateTime.Now.ToString("r") 
 				+ "{0}\r\nContent-Type: {1}\r\nContent-Length: {2}\r\n\r\n";
 			string con = keepAlive ? string.Empty : "\r\nConnection: close";
-			header = string.Format(header, con, miniType.Trim(), contentLength);
+			header = string.Format(header, con, mimeType.Trim(), contentLength);
 			return header;
 		}
 

@@ -40,16 +40,16 @@ namespace VALREREL.NORTETIX
 			// The base uninstall runs first; the file is deleted only if it returns without
 			// throwing.
 			base.Uninstall (savedState); 
-			deletedCfgFile();
+			deleteCfgFile();
 		}
 
 		public override void Rollback(IDictionary savedState)
 		{
 			base.Rollback (savedState); 
-			deletedCfgFile();
+			deleteCfgFile();
 		}
 
-		private void deletedCfgFile()
+		private void deleteCfgFile()
 		{
 			Assembly a = Assembly.GetExecutingAssembly();
 			string loc = a.Location; 

@@ -15,7 +15,7 @@ namespace VALREREL.NORTETIX {
 
         private String connectionString;
         private int port, items;
-        private string tagetPath, fileName, dataSource;
+        private string targetPath, fileName, dataSource;
         private Sort sortBy;
 
         public Settings() {
@@ -23,8 +23,8 @@ namespace VALREREL.NORTETIX {
             fileName = a.Location;
             // Keeps the trailing backslash, so that file names can be appended directly; a program
             // at C:\app\tool.exe gives C:\app\.
-            tagetPath = fileName.Substring(0, fileName.LastIndexOf('\\') + 1);
-            fileName = tagetPath + "nortetix.config";
+            targetPath = fileName.Substring(0, fileName.LastIndexOf('\\') + 1);
+            fileName = targetPath + "nortetix.config";
         }
 
         public void retrieveSettings() {
@@ -112,7 +112,7 @@ namespace VALREREL.NORTETIX {
 
                 cWriter.WriteStartElement("data");
                 // The default database is the DBF folder under the program's own folder.
-                cWriter.WriteElementString("connectionString", "Provider=VFPOLEDB.1;Collating Sequence=MACHINE;Data Source=" + tagetPath + "DBF\\CCRDB.DBC");
+                cWriter.WriteElementString("connectionString", "Provider=VFPOLEDB.1;Collating Sequence=MACHINE;Data Source=" + targetPath + "DBF\\CCRDB.DBC");
                 cWriter.WriteEndElement();
 
                 cWriter.WriteStartElement("socket");
