@@ -104,7 +104,6 @@ namespace VALREREL.NORTETIX
 				oleReader = command.ExecuteReader();
 				string tocString = string.Empty;
 				string year = string.Empty;
-				string mini_extention = string.Empty;
 				while (oleReader.Read()) 
 				{
 					// The year comes back as a decimal. F0 drops the fraction, so 1985.0 becomes
@@ -689,7 +688,7 @@ namespace VALREREL.NORTETIX
 					+ "</center></form></div>" );
 				ms.Write(buffbin, 0, buffbin.Length);
 				
-				buffbin = chs.GetBytes("<div ID=\"oContextHTML\" STYLE=\"display:none;\">" + ""
+				buffbin = chs.GetBytes("<div ID=\"oContextHTML\" STYLE=\"display:none;\">"
 					+ " <div onclick=\"parent.print();parent.oPopup.hide()\" "
 					+ "onmouseover=\"this.style.background='gold';\" "
 					+ "onmouseout=\"this.style.background='#e4e4e4';\" "
@@ -1097,7 +1096,7 @@ namespace VALREREL.NORTETIX
 				// 输出页脚部分
 				msbin = chs.GetBytes("</select></form>");
 				ms.Write(msbin, 0, msbin.Length);
-				msbin = chs.GetBytes("<div ID=\"oContextHTML\" STYLE=\"display:none;\">" + ""
+				msbin = chs.GetBytes("<div ID=\"oContextHTML\" STYLE=\"display:none;\">"
 					+ " <div onclick=\"parent.print();parent.oPopup.hide()\" "
 					+ "onmouseover=\"this.style.background='gold';\" "
 					+ "onmouseout=\"this.style.background='#e4e4e4';\" "
